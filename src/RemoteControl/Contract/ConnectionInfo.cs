@@ -1,0 +1,6 @@
+namespace ZalriVio.RemoteControl.Contract
+{
+    public class ConnectionInfo
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace ZalriVio.RemoteControl.RCAgent
+{
+    public class RemoteControlParams
+    {
+    }
+}
