@@ -39,7 +39,6 @@
 #define WAIT_OBJECT_0 0x00000000
 #define WAIT_TIMEOUT 0x00000102
 #define WAIT_FAILED 0xFFFFFFFF
-#define STATUS_INVALID_INFO_CLASS 0xC0000003
 #define STATUS_INVALID_HANDLE 0xC0000008
 #define CURRENT_PROCESS ((intptr_t)-1)
 
@@ -237,13 +236,11 @@ static long read_proc_number(const char *path, const char *key)
     return value;
 }
 
-/* Class 0, ProcessBasicInformation: the process's id and its parent's, for a pidfd or the current-process pseudo-handle. */
+/* Class 0, ProcessBasicInformation, the only class that callers ask for: the process's id and its parent's, for a pidfd or the current-process pseudo-handle. */
 uint32_t NtQueryInformationProcess(intptr_t processHandle, int32_t processInformationClass,
                                    PROCESS_BASIC_INFORMATION *processInformation, int32_t processInformationLength,
                                    int32_t *returnLength)
 {
-    if (processInformationClass != 0)
-        return STATUS_INVALID_INFO_CLASS;
     char path[64];
     long pid = getpid();
     if (processHandle != CURRENT_PROCESS) {

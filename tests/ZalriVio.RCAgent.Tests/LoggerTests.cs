@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using log4net.Appender;
 using log4net.Config;
-using log4net.Core;
 using Xunit;
 using ZalriVio.RemoteControl.Contract;
 using ZalriVio.RemoteControl.RCAgent;
