@@ -22,6 +22,14 @@ namespace ZalriVio.RCAgent.Tests
             Assert.Equal(0, error);
         }
 
+        [Fact]
+        public void ReturnsAllOfAnOutputLargerThanThePipeBuffer()
+        {
+            string output = InSessionCalls.CreateProcAsUserWithOutput("head -c 100000 /dev/zero", UserToken, out int error);
+
+            Assert.Equal(100000, output.Length);
+        }
+
         [Theory]
         [InlineData("no-such-program-here --flag", 1, 2)]
         [InlineData("echo never", 0, 6)]

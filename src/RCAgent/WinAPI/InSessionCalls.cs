@@ -215,13 +215,14 @@ namespace ZalriVio.RCAgent.WinAPI
 
             try
             {
-                if (WaitForSingleObject(procInfo.hProcess, (uint)timeoutMs) != WAIT_OBJECT_0)
-                    TerminateProcess(procInfo.hProcess, 1);
-
                 using (var fileStream = new FileStream(new SafeFileHandle(hReadPipe, true), FileAccess.Read))
                 using (var reader = new StreamReader(fileStream, Encoding.UTF8))
                 {
-                    return reader.ReadToEnd().Trim();
+                    // Read while waiting, so that a child whose output fills the pipe can go on and exit
+                    var output = reader.ReadToEndAsync();
+                    if (WaitForSingleObject(procInfo.hProcess, (uint)timeoutMs) != WAIT_OBJECT_0)
+                        TerminateProcess(procInfo.hProcess, 1);
+                    return output.GetAwaiter().GetResult().Trim();
                 }
             }
             finally
