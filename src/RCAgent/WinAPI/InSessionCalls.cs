@@ -34,7 +34,7 @@ namespace ZalriVio.RCAgent.WinAPI
             public int dwYCountChars;
             public int dwFillAttribute;
             public int dwFlags;
-            public InSessionCalls.ShowWindowCommands wShowWindow;
+            public ShowWindowCommands wShowWindow;
             public short cbReserved2;
             public IntPtr lpReserved2;
             public IntPtr hStdInput;
@@ -66,7 +66,7 @@ namespace ZalriVio.RCAgent.WinAPI
             SW_MAXIMIZE = 3,
             /// <summary>
             /// Displays a window in its most recent size and position. This value 
-            /// is similar to <see cref="InSessionCalls.ShowWindowCommands.SW_SHOWNORMAL"/>, except 
+            /// is similar to <see cref="ShowWindowCommands.SW_SHOWNORMAL"/>, except 
             /// the window is not activated.
             /// </summary>
             SW_SHOWNOACTIVATE = 4,
@@ -118,7 +118,7 @@ namespace ZalriVio.RCAgent.WinAPI
         private const uint WAIT_OBJECT_0 = 0x00000000;
 
         [DllImport("advapi32.dll", EntryPoint = "CreateProcessAsUser", SetLastError = true, CharSet = CharSet.Auto)]
-        private static extern bool CreateProcessAsUser(IntPtr hToken, String lpApplicationName, String lpCommandLine, IntPtr lpProcessAttributes, IntPtr lpThreadAttributes, bool bInheritHandles, uint dwCreationFlags, IntPtr lpEnvironment, String lpCurrentDirectory, ref InSessionCalls.STARTUPINFO lpStartupInfo, out InSessionCalls.PROCESS_INFORMATION lpProcessInformation);
+        private static extern bool CreateProcessAsUser(IntPtr hToken, String lpApplicationName, String lpCommandLine, IntPtr lpProcessAttributes, IntPtr lpThreadAttributes, bool bInheritHandles, uint dwCreationFlags, IntPtr lpEnvironment, String lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, out PROCESS_INFORMATION lpProcessInformation);
         [DllImport("kernel32.dll", SetLastError = true)]
         private static extern bool CreatePipe(out IntPtr hReadPipe, out IntPtr hWritePipe, ref Win32Calls.SECURITY_ATTRIBUTES lpPipeAttributes, UInt32 nSize);
 
@@ -138,7 +138,7 @@ namespace ZalriVio.RCAgent.WinAPI
             STARTUPINFO startInfo = new STARTUPINFO();
             startInfo.cb = Marshal.SizeOf(typeof(STARTUPINFO));
             startInfo.dwFlags = STARTF_USESHOWWINDOW;
-            startInfo.wShowWindow = InSessionCalls.ShowWindowCommands.SW_SHOW;
+            startInfo.wShowWindow = ShowWindowCommands.SW_SHOW;
             if (CreateProcessAsUser(hUserToken,
                           null,
                           commandLine,
@@ -185,7 +185,7 @@ namespace ZalriVio.RCAgent.WinAPI
             {
                 cb = Marshal.SizeOf(typeof(STARTUPINFO)),
                 dwFlags = STARTF_USESTDHANDLES | STARTF_USESHOWWINDOW,
-                wShowWindow = InSessionCalls.ShowWindowCommands.SW_HIDE,
+                wShowWindow = ShowWindowCommands.SW_HIDE,
                 hStdOutput = hWritePipe,
                 hStdError = IntPtr.Zero,
                 hStdInput = IntPtr.Zero
